@@ -99,7 +99,7 @@ namespace ISDBMail
                         bool bcasMatched = false;
                         bool decryptLevelFlag = true;
 
-                        if (s == "CommonMessage")
+                        if (string.Equals(s, "CommonMessage", StringComparison.OrdinalIgnoreCase))
                         {
                             bcasMatched = true;
                             decryptLevelFlag = false;
