@@ -1,5 +1,4 @@
 // Stand-in for Windows Media Center (Microsoft.MediaCenter.Hosting): the add-in's host and its one screen.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
