@@ -21,7 +21,7 @@ namespace ISDBMail
         [DllImport(path, EntryPoint = "AVerGetDeviceName",
             CallingConvention = CallingConvention.Cdecl)]
         private static extern void AVerGetDeviceName(int index,
-                            out IntPtr pName, out IntPtr pDeivcePath);
+                            out IntPtr pName, out IntPtr pDevicePath);
 
         [DllImport(path, EntryPoint = "AVerGetBcasCardID",
             CallingConvention = CallingConvention.Cdecl)]
@@ -33,33 +33,33 @@ namespace ISDBMail
 
         public static ArrayList GetBcasCardIDs()
         {
-            ArrayList mBCASCardIDs = new ArrayList();
+            ArrayList bcasCardIds = new ArrayList();
             try
             {
                 GetDeviceCount();
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    string strName = "", strDeivcePath = "";
-                    GetDeviceInfo(i, out strName, out strDeivcePath);
+                    string strName = "", strDevicePath = "";
+                    GetDeviceInfo(i, out strName, out strDevicePath);
 
-                    IntPtr pDevice = System.IntPtr.Zero;
+                    IntPtr pDevice = IntPtr.Zero;
 
                     AVerCreateInstanceByDevicePath(
-                                    System.Runtime.InteropServices.Marshal.StringToBSTR(strDeivcePath),
+                                    Marshal.StringToBSTR(strDevicePath),
                                     out pDevice
                         );
 
-                    IntPtr pDeviceBcasCardID = System.IntPtr.Zero;
+                    IntPtr pDeviceBcasCardID = IntPtr.Zero;
 
                     //get bcas card id
                     GetBcasCardID(pDevice, out pDeviceBcasCardID);
-                    if (pDeviceBcasCardID != System.IntPtr.Zero)
+                    if (pDeviceBcasCardID != IntPtr.Zero)
                     {
-                        string strTemp = System.Runtime.InteropServices.Marshal.PtrToStringUni(pDeviceBcasCardID);
+                        string strTemp = Marshal.PtrToStringUni(pDeviceBcasCardID);
                         if (strTemp != null)
                         {
-                            if (!mBCASCardIDs.Contains(strTemp))
-                                mBCASCardIDs.Add(strTemp);
+                            if (!bcasCardIds.Contains(strTemp))
+                                bcasCardIds.Add(strTemp);
                         }
                     }
                 }
@@ -67,7 +67,7 @@ namespace ISDBMail
             catch (Exception)
             {
             }
-            return mBCASCardIDs;
+            return bcasCardIds;
         }
 
         public static int GetDeviceCount()
@@ -82,12 +82,12 @@ namespace ISDBMail
             if (index < 0 || index >= deviceCount)
                 return;
 
-            IntPtr pName = System.IntPtr.Zero, pDeivcePath = System.IntPtr.Zero;
-            AVerGetDeviceName(index, out pName, out pDeivcePath);
-            if (pName != System.IntPtr.Zero)
-                name = System.Runtime.InteropServices.Marshal.PtrToStringUni(pName);
-            if (pDeivcePath != System.IntPtr.Zero)
-                devicePath = System.Runtime.InteropServices.Marshal.PtrToStringUni(pDeivcePath);
+            IntPtr pName = IntPtr.Zero, pDevicePath = IntPtr.Zero;
+            AVerGetDeviceName(index, out pName, out pDevicePath);
+            if (pName != IntPtr.Zero)
+                name = Marshal.PtrToStringUni(pName);
+            if (pDevicePath != IntPtr.Zero)
+                devicePath = Marshal.PtrToStringUni(pDevicePath);
         }
     }
 }
