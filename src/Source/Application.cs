@@ -172,11 +172,11 @@ namespace ISDBMail
                 byte[] rgbIV = new byte[16];
                 Array.Copy(srcBuffer, rgbIV, 16);
 
-                // srcBufferDecrypted = bufferData - 16(rgbIV)
-                byte[] srcBufferDecrypted = new byte[srcBuffer.Length - 16];
-                Array.Copy(srcBuffer, 16, srcBufferDecrypted, 0, srcBufferDecrypted.Length);
+                // encryptedBuffer = bufferData - 16(rgbIV)
+                byte[] encryptedBuffer = new byte[srcBuffer.Length - 16];
+                Array.Copy(srcBuffer, 16, encryptedBuffer, 0, encryptedBuffer.Length);
 
-                MemoryStream msSrc = new MemoryStream(srcBufferDecrypted);
+                MemoryStream msSrc = new MemoryStream(encryptedBuffer);
                 MemoryStream msDec = new MemoryStream();
 
                 Rijndael rijndael = Rijndael.Create();
@@ -351,9 +351,9 @@ namespace ISDBMail
                     return;
 
                 int MessageBoxTimeout = 10000;//can use the default value if you like
-                bool DefaultResultOnTimeout = true; //change this to false if you like
+                bool isModal = true; //change this to false if you like
 
-                DialogResult result = MediaCenterEnvironment.Dialog(Resources.DialogMessage, Resources.DialogCaption, new Object[] { DialogButtons.No, DialogButtons.Yes }, MessageBoxTimeout, DefaultResultOnTimeout, null, dialogResult =>
+                DialogResult result = MediaCenterEnvironment.Dialog(Resources.DialogMessage, Resources.DialogCaption, new Object[] { DialogButtons.No, DialogButtons.Yes }, MessageBoxTimeout, isModal, null, dialogResult =>
                 {
                     return;
                 });
